@@ -29,6 +29,7 @@ namespace Node_Manager
     {
         public static readonly List<String> IgnoredExtensions = new List<String> {".pdf", ".xml", ".config", ".log", ".chm" };
         public static readonly String logFile = "NodeManager.log";
+        public static readonly String labsharePath = "\\\\fileserver.example\\groups\\labshare\\Software\\Lab-Software\\Nodes";
 
         public AppDomain newDomain;
         public ProxyDomain asmLoaderProxy;
@@ -52,6 +53,30 @@ namespace Node_Manager
         {
             Log.Info("Application started");
             InitializeComponent();
+            try
+            {
+                filesPath = ".." + Path.DirectorySeparatorChar;
+                savePath = "NodeManager.bin";
+                saveName = "Default";
+                settingsPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "node-manager.settings");
+                intern = Directory.Exists(labsharePath);
+                Nodes = new ObservableCollection<Node>();
+                if (File.Exists(savePath)) deserialize();
+                reloadData();
+                loadSettings();
+                if (settingsCheckForUpdates) Loaded += Button_Update;
+                readPDVersion();
+            }
+            catch (Exception e)
+            {
+                Log.Error(e);
+            }
+        }
+
+        private void readPDVersion()
+        {
+            FileVersionInfo info = FileVersionInfo.GetVersionInfo(Path.Combine(filesPath, "Thermo.Discoverer.exe"));
+            PDVersion = info.FileMajorPart + "." + info.FileMinorPart;
         }
 
         #region change colors
@@ -801,7 +826,7 @@ namespace Node_Manager
                     return;
                 }
                 
-
+                readPDVersion();
                 DownloadList downloadNodes = new DownloadList(PDVersion, Nodes.Select(node => node.URL));
 
                 ConnInfo result = default(ConnInfo);
@@ -1368,7 +1393,7 @@ namespace Node_Manager
                 String folder = node.Name;
                 if (intern) {
                     String corrected = folder.Replace('-', '.');
-                    String nodeLocation = Path.Combine("\\\\fileserver.example\\groups\\labshare\\Software\\Lab-Software\\Nodes", corrected, "PD" + PDVersion);
+                    String nodeLocation = Path.Combine(labsharePath, corrected, "PD" + PDVersion);
                     if (Directory.Exists(nodeLocation + Path.DirectorySeparatorChar))
                     {
                         string[] fileEntries = Directory.GetFiles(nodeLocation, "*", SearchOption.AllDirectories);
@@ -1560,33 +1585,38 @@ namespace Node_Manager
 
             if (settings.ShowDialog() == false)
             {
-                foreach (String line in File.ReadAllLines(settingsPath))
-                {
-                    switch (line.Split('=')[0])
-                    {
-                        case "ReadPDAttributes":
-                            settingsReadPDAttributes = Boolean.Parse(line.Split('=')[1]);
-                            break;
-                        case "StartParameters":
-                            settingsStartParameters = line.Split('=')[1];
-                            break;
-                        case "BackgroundColor":
-                            settingsBackgroundColor = (Color) ColorConverter.ConvertFromString((String) line.Split('=')[1]);
-                            break;
-                        case "CheckForUpdates":
-                            settingsCheckForUpdates = Boolean.Parse(line.Split('=')[1]);
-                            break;
-                        default:
-                            break;
-                    }
-                }
-
-                Application.Current.Resources["Color"] = new SolidColorBrush(settingsBackgroundColor);
-                Application.Current.Resources["ColorLighter"] = new SolidColorBrush((Color) ColorConverter.ConvertFromString("#FF" + GetColorLighter(settingsBackgroundColor)));
-                Application.Current.Resources["ColorDarker"] = new SolidColorBrush((Color) ColorConverter.ConvertFromString("#FF" + GetColorDarker(settingsBackgroundColor)));
+                loadSettings();
             }
 
             hideLoad();
+        }
+
+        private void loadSettings()
+        {
+            foreach (String line in File.ReadAllLines(settingsPath))
+            {
+                switch (line.Split('=')[0])
+                {
+                    case "ReadPDAttributes":
+                        settingsReadPDAttributes = Boolean.Parse(line.Split('=')[1]);
+                        break;
+                    case "StartParameters":
+                        settingsStartParameters = line.Split('=')[1];
+                        break;
+                    case "BackgroundColor":
+                        settingsBackgroundColor = (Color) ColorConverter.ConvertFromString((String) line.Split('=')[1]);
+                        break;
+                    case "CheckForUpdates":
+                        settingsCheckForUpdates = Boolean.Parse(line.Split('=')[1]);
+                        break;
+                    default:
+                        break;
+                }
+            }
+
+            Application.Current.Resources["Color"] = new SolidColorBrush(settingsBackgroundColor);
+            Application.Current.Resources["ColorLighter"] = new SolidColorBrush((Color) ColorConverter.ConvertFromString("#FF" + GetColorLighter(settingsBackgroundColor)));
+            Application.Current.Resources["ColorDarker"] = new SolidColorBrush((Color) ColorConverter.ConvertFromString("#FF" + GetColorDarker(settingsBackgroundColor)));
         }
 
         #endregion

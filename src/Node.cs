@@ -10,9 +10,11 @@ namespace Node_Manager
 
         public string _name;
         public DateTime _date;
-        public string URL;
+        public string _url;
 
         public string Name { get { return _name; } set { if (value != _name) { _name = value; NotifyPropertyChanged("Name"); } } }
+
+        public string URL { get { return _url; } set { if (value != _url) { _url = value; NotifyPropertyChanged("URL"); } } }
 
         public DateTime LastModified { get { return _date; } set { if (value != _date) { _date = value; NotifyPropertyChanged("LastModified"); } } }
         [field: NonSerialized]
