@@ -48,18 +48,14 @@ namespace Node_Manager.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to [
-        ///  {
-        ///    &quot;name&quot;: &quot;node-manager&quot;,
-        ///    &quot;location&quot;: &quot;node-manager&quot;
-        ///  }
-        ///  {
-        ///    &quot;name&quot;: &quot;EMZED&quot;,
-        ///    &quot;url&quot;: &quot;$(ADDONS)/EMZED-KNIME/emzed-nodes.uuid_012f883d-1934-48ba-aaad-9a686f0d83c4.jar&quot;,
-        ///    &quot;location&quot;: &quot;emzed-nodes.uuid_012f883d-1934-48ba-aaad-9a686f0d83c4.jar&quot;
-        ///  }
-        ///  {
-        ///   [rest of string was truncated]&quot;;.
+        ///   Looks up a localized string similar to &lt;nodes&gt;
+        ///  &lt;node name=&quot;node-manager&quot;&gt;
+        ///    &lt;file&gt;node-manager\&lt;/file&gt;
+        ///  &lt;/node&gt;
+        ///  &lt;node name=&quot;EMZED&quot; webname=&quot;emzed&quot;&gt;
+        ///    &lt;file&gt;emzed-nodes.uuid_012f883d-1934-48ba-aaad-9a686f0d83c4.jar&lt;/file&gt;
+        ///  &lt;/node&gt;
+        ///&lt;/nodes&gt;.
         /// </summary>
         internal static string Nodes {
             get {
