@@ -65,7 +65,7 @@ namespace Node_Manager
             using (WebClient wc = new WebClient())
             {
                 var extension = url.Split('.').Last();
-                wc.DownloadFile("http://nodes.example/index.php?file=" + url, "tmp."+extension);
+                wc.DownloadFile("https://nodes.example/index.php?file=" + url, "tmp."+extension);
                 return "tmp." + extension;
             }
         }
@@ -74,7 +74,7 @@ namespace Node_Manager
         {
             using (WebClient wc = new WebClient())
             {
-                string[] entries = wc.DownloadString("http://nodes.example/node-compatibility.txt").Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] entries = wc.DownloadString("https://nodes.example/node-compatibility.txt").Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 // Get correct index
                 string[] fields = entries[0].Split('\t');

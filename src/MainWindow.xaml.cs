@@ -819,7 +819,7 @@ namespace Node_Manager
                 //Lets make the client fetch that information
                 try
                 {
-                    webResult = new WebClient().DownloadString("http://nodes.example/node-compatibility.txt").Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    webResult = new WebClient().DownloadString("https://nodes.example/node-compatibility.txt").Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 } catch(Exception e)
                 {
                     Log.Warning("Webiste down, continuing without update check");
@@ -1306,7 +1306,7 @@ namespace Node_Manager
                 {
                     using (WebClient wc = new WebClient())
                     {
-                        string[] s = wc.DownloadString("http://nodes.example/node-compatibility.txt").Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] s = wc.DownloadString("https://nodes.example/node-compatibility.txt").Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                         string[] topics = s[0].Split('\t');
                         int versionColumn = Array.IndexOf(topics, topics.Where(field => Regex.Replace(field, "[^0-9.]", "").Equals(PDVersion)).FirstOrDefault());
 
@@ -1445,7 +1445,7 @@ namespace Node_Manager
                         using (WebClient wc = new WebClient())
                         {
                             extension = node.URL.Split('.').Last();
-                            wc.DownloadFile("http://nodes.example/index.php?file=" + node.URL, "tmp." + extension);
+                            wc.DownloadFile("https://nodes.example/index.php?file=" + node.URL, "tmp." + extension);
                         }
                         if (!Directory.Exists("tmp")) Directory.CreateDirectory("tmp");
                         using (ZipArchive archive = ZipFile.OpenRead("tmp." + extension))

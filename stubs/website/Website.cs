@@ -1,4 +1,4 @@
-// Stand-in for the nodes website: serves the folder data/ beside it over HTTP at the listening prefix given
+// Stand-in for the nodes website: serves the folder data/ beside it over HTTP or HTTPS at the listening prefix given
 // as its argument. /node-compatibility.txt gives that file, /index.php?file=<path> the file at <path> under data/,
 // and a missing file gives 404.
 using System;
