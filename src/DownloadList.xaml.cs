@@ -85,8 +85,8 @@ namespace Node_Manager
                 {
                     string[] entry = entries[i].Split('\t');
 
-                    // Skip incompatible elements
-                    if (entry[index].Equals("-") || entry[0].StartsWith("ms2go") || entry[0].StartsWith("node-manager")) continue;
+                    // Skip incompatible elements, all of them if the PD version has no column
+                    if (index == -1 || entry[index].Equals("-") || entry[0].StartsWith("ms2go") || entry[0].StartsWith("node-manager")) continue;
 
                     string Name = Regex.Replace(entry[name_index], "<.*?>", String.Empty);
                     urls.Add(Name, entry[index]);
