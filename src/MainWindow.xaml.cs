@@ -1697,7 +1697,7 @@ namespace Node_Manager
                     });
                     break;
             }
-            FileData.ScrollIntoView(FileData.Items.Count > tmpSelect ? FileData.Items[tmpSelect] : FileData.Items[0]);
+            if (FileData.Items.Count > 0) FileData.ScrollIntoView(FileData.Items.Count > tmpSelect && tmpSelect >= 0 ? FileData.Items[tmpSelect] : FileData.Items[0]);
             e.Handled = true;
         }
 
