@@ -1601,7 +1601,7 @@ namespace Node_Manager
                         settingsReadPDAttributes = Boolean.Parse(line.Split('=')[1]);
                         break;
                     case "StartParameters":
-                        settingsStartParameters = line.Split('=')[1];
+                        settingsStartParameters = line.Substring(line.IndexOf('=') + 1);
                         break;
                     case "BackgroundColor":
                         settingsBackgroundColor = (Color) ColorConverter.ConvertFromString((String) line.Split('=')[1]);

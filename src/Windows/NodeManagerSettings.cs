@@ -30,7 +30,7 @@ namespace Node_Manager.Windows
                         break;
 
                     case "StartParameters":
-                        StartParametersBox.Text = line.Split('=')[1];
+                        StartParametersBox.Text = line.Substring(line.IndexOf('=') + 1);
                         break;
                     case "BackgroundColor":
                         ColorPickerText.Text = line.Split('=')[1];
