@@ -1411,10 +1411,8 @@ namespace Node_Manager
                                     FileDescriptor correlation = corr.First();
 
                                     bool different = false;
-                                    if (FileVersionInfo.GetVersionInfo(correlation.Location).FileVersion != null)
+                                    if (File.Exists(correlation.Location) && Version.TryParse(FileVersionInfo.GetVersionInfo(correlation.Location).FileVersion, out Version oldVersion) && Version.TryParse(fileVersion, out Version newVersion))
                                     {
-                                        Version oldVersion = new Version(FileVersionInfo.GetVersionInfo(correlation.Location).FileVersion);
-                                        Version newVersion = new Version(fileVersion);
                                         different = oldVersion.CompareTo(newVersion) != 0;
                                     }
 
@@ -1470,10 +1468,8 @@ namespace Node_Manager
                                         FileDescriptor correlation = corr.First();
 
                                         bool vtnc = false;
-                                        if (fileVersion != null)
+                                        if (File.Exists(correlation.Location) && Version.TryParse(FileVersionInfo.GetVersionInfo(correlation.Location).FileVersion, out Version oldVersion) && Version.TryParse(fileVersion, out Version newVersion))
                                         {
-                                            Version oldVersion = new Version(FileVersionInfo.GetVersionInfo(correlation.Location).FileVersion);
-                                            Version newVersion = new Version(fileVersion);
                                             vtnc = oldVersion.CompareTo(newVersion) != 0;
                                         }
 
