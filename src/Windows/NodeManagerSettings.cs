@@ -49,7 +49,7 @@ namespace Node_Manager.Windows
         {
             //Also Save Settings
             StringBuilder settings = new StringBuilder();
-            settings.AppendLine("BackgroundColor=" + ColorPickerText.Text);
+            settings.AppendLine("BackgroundColor=" + ((ColorPickerSquare.Background as SolidColorBrush)?.Color.ToString() ?? ColorPickerText.Text));
             settings.AppendLine("StartParameters=" + StartParametersBox.Text);
             settings.AppendLine("CheckForUpdates=" + CheckForUpdates.IsChecked.ToString());
             settings.AppendLine("ReadPDAttributes=" + ReadPDAttributes.IsChecked.ToString());
@@ -60,7 +60,16 @@ namespace Node_Manager.Windows
         private void ColorPickerText_SelectionChanged(object sender, RoutedEventArgs e)
         {
             if (ColorPickerText.Text.Length == 9)
-                this.ColorPickerSquare.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ColorPickerText.Text));
+            {
+                try
+                {
+                    this.ColorPickerSquare.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ColorPickerText.Text));
+                }
+                catch (FormatException)
+                {
+                    // not a color code: the square keeps the last valid color, which is what gets saved
+                }
+            }
         }
     }
 }
