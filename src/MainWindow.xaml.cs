@@ -148,7 +148,7 @@ namespace Node_Manager
                 List<String[]> ret = new List<string[]>();
                 foreach(String assemblyPath in assemblyPaths)
                 {
-                    ret.Add(GetAssemblyData(assemblyPath));
+                    ret.Add(asmLoaderProxy.GetAssembly(assemblyPath));
                 }
 
                 unloadDomain();
