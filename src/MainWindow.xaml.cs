@@ -688,6 +688,7 @@ namespace Node_Manager
 
         private void removeNode(Node node)
         {
+            if (node == null) return;
             doWork(() =>
             {
                 if (node.Name.Equals("Default"))
