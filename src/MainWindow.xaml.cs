@@ -928,7 +928,7 @@ namespace Node_Manager
 
                 string newName = giveNodeName(((Node)NodeData.SelectedItem).Name);
 
-                if (Nodes.Any(a => a.Name.Equals(newName)))
+                if (!newName.Equals(((Node)NodeData.SelectedItem).Name) && Nodes.Any(a => a.Name.Equals(newName)))
                 {
                     Node existing = Nodes.Where(a => a.Name.Equals(newName)).First();
                     Node tomove = Nodes.Where(node => ((Node) NodeData.SelectedItem).Name.Equals(node.Name)).First();
