@@ -540,7 +540,7 @@ namespace Node_Manager
 
             foreach (Node item2 in Nodes)
             {
-                item2.LastModified = item2.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).Max();
+                item2.LastModified = item2.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).DefaultIfEmpty(item2.LastModified).Max();
             }
         }
 
@@ -658,7 +658,7 @@ namespace Node_Manager
 
                 foreach(Node n in Nodes)
                 {
-                    n.LastModified = n.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).Max();
+                    n.LastModified = n.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).DefaultIfEmpty(n.LastModified).Max();
                 }
             }
             catch (Exception e)
@@ -795,7 +795,7 @@ namespace Node_Manager
 
                 foreach (Node item in Nodes)
                 {
-                    item.LastModified = item.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).Max();
+                    item.LastModified = item.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).DefaultIfEmpty(item.LastModified).Max();
                 }
             }
             catch(Exception e)
@@ -1062,7 +1062,7 @@ namespace Node_Manager
                     }
                     foreach(Node n in Nodes)
                     {
-                        n.LastModified = n.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).Max();
+                        n.LastModified = n.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).DefaultIfEmpty(n.LastModified).Max();
                     }
 
                     Dictionary<String, String> keyValuePairs = new Dictionary<string, string>();
