@@ -16,7 +16,7 @@ namespace Node_Manager
         public string Name { get { return _name; } set { if (value != _name) { _name = value; NotifyPropertyChanged("Name"); } } }
         public string Version { get { return _version; } set { if (value != _version) { _version = value; NotifyPropertyChanged("Version"); } } }
         public string PDVersion { get { return _pdVersion; } set { if (value != _pdVersion) { _pdVersion = value; NotifyPropertyChanged("PDVersion"); } } }
-        public string Location { get { return _location; } set { if (value != _location) { _location = value; NotifyPropertyChanged("FileName"); } } }
+        public string Location { get { return _location; } set { if (value != _location) { _location = value; NotifyPropertyChanged("Location"); } } }
         public string LastModified { get { return _lastModified; } set { if (value != _lastModified) { _lastModified = value; NotifyPropertyChanged("LastModified"); } } }
         public bool Removed { get { return _removed; } set { if (value != _removed) { _removed = value; NotifyPropertyChanged("Removed"); } } }
         public bool Conflict { get { return _conflict; } set { if (value != _conflict) { _conflict = value; NotifyPropertyChanged("Conflict"); } } }
@@ -53,7 +53,7 @@ namespace Node_Manager
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Name != null ? Name.GetHashCode() : 0;
         }
 
         protected void NotifyPropertyChanged(string propertyName)
