@@ -224,7 +224,7 @@ namespace Node_Manager
             {
                 try
                 {
-                    if (!File.Exists(saveName + ".bin") && !File.Exists(saveName + ".zip")) return;
+                    if (!File.Exists(saveName + ".bin") || !File.Exists(saveName + ".zip")) return;
 
                     IEnumerable<FileDescriptor> allFiles = findAllFilesAndDirs(true).SelectMany(node => node.Files);
 
