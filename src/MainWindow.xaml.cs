@@ -1659,7 +1659,7 @@ namespace Node_Manager
                     NodeData.SelectedIndex -= (NodeData.SelectedIndex > 0) ? 1 : 0;
                     break;
                 case System.Windows.Input.Key.Down:
-                    NodeData.SelectedIndex += (NodeData.SelectedIndex < NodeData.Items.Count) ? 1 : 0;
+                    NodeData.SelectedIndex += (NodeData.SelectedIndex < NodeData.Items.Count - 1) ? 1 : 0;
                     break;
                 case System.Windows.Input.Key.Delete:
                     removeNode((Node)NodeData.SelectedItem);
@@ -1682,7 +1682,7 @@ namespace Node_Manager
                     FileData.SelectedIndex -= (FileData.SelectedIndex > 0) ? 1 : 0;
                     break;
                 case System.Windows.Input.Key.Down:
-                    FileData.SelectedIndex += (FileData.SelectedIndex < FileData.Items.Count) ? 1 : 0;
+                    FileData.SelectedIndex += (FileData.SelectedIndex < FileData.Items.Count - 1) ? 1 : 0;
                     break;
                 case System.Windows.Input.Key.Delete:
                     doWork(() =>
