@@ -206,10 +206,12 @@ namespace Node_Manager
                     ZipFile.CreateFromDirectory(Path.Combine(saveName), saveName + ".zip");
                     Directory.Delete(saveName, true);
 
-                    FileStream stream = new FileStream(saveName + ".bin", FileMode.Create, FileAccess.Write);
-                    BinaryFormatter formatter = new BinaryFormatter();
-                    formatter.Serialize(stream, Nodes);
-                    stream.Close();
+                    using (FileStream stream = new FileStream(saveName + ".bin", FileMode.Create, FileAccess.Write))
+                    {
+                        BinaryFormatter formatter = new BinaryFormatter();
+                        formatter.Serialize(stream, Nodes);
+                        stream.Close();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -250,11 +252,13 @@ namespace Node_Manager
                         }
                     }
 
-                    FileStream stream = File.OpenRead(saveName + ".bin");
-                    BinaryFormatter formatter = new BinaryFormatter();
-                    Nodes = (ObservableCollection<Node>) formatter.Deserialize(stream);
+                    using (FileStream stream = File.OpenRead(saveName + ".bin"))
+                    {
+                        BinaryFormatter formatter = new BinaryFormatter();
+                        Nodes = (ObservableCollection<Node>) formatter.Deserialize(stream);
 
-                    stream.Close();
+                        stream.Close();
+                    }
 
                     foreach (FileDescriptor item in allFiles.Where(item => !Nodes.SelectMany(node => node.Files).Any(file => file.Location.Equals(item.Location))))
                     {
@@ -1720,10 +1724,12 @@ namespace Node_Manager
         {
             try
             {
-                FileStream stream = File.OpenRead(savePath);
-                BinaryFormatter formatter = new BinaryFormatter();
-                Nodes = (ObservableCollection<Node>)formatter.Deserialize(stream);
-                stream.Close();
+                using (FileStream stream = File.OpenRead(savePath))
+                {
+                    BinaryFormatter formatter = new BinaryFormatter();
+                    Nodes = (ObservableCollection<Node>)formatter.Deserialize(stream);
+                    stream.Close();
+                }
             }
             catch (Exception e)
             {
@@ -1735,11 +1741,13 @@ namespace Node_Manager
         {
             try
             {
-                FileStream stream = new FileStream(savePath, FileMode.Create, FileAccess.Write);
-                BinaryFormatter formatter = new BinaryFormatter();
-                formatter.Serialize(stream, Nodes);
+                using (FileStream stream = new FileStream(savePath, FileMode.Create, FileAccess.Write))
+                {
+                    BinaryFormatter formatter = new BinaryFormatter();
+                    formatter.Serialize(stream, Nodes);
 
-                stream.Close();
+                    stream.Close();
+                }
             }
             catch (Exception e)
             {
