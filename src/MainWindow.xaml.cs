@@ -1324,13 +1324,13 @@ namespace Node_Manager
 
                             if (result.Any(a => a.URL == tabs[0]))
                             {
-                                result.Where(a => a.URL == tabs[0]).FirstOrDefault().URL = !tabs[versionColumn].Equals("-") ? tabs[versionColumn] : "";
+                                result.Where(a => a.URL == tabs[0]).FirstOrDefault().URL = versionColumn != -1 && !tabs[versionColumn].Equals("-") ? tabs[versionColumn] : "";
                             }
 
                             Node tmp = result.Where(a => a.Name.Equals(Regex.Replace(tabs[nameColumn], @"<.*?>", string.Empty))).FirstOrDefault();
                             if (tmp != null)
                             {
-                                if (!tabs[versionColumn].Equals("-"))
+                                if (versionColumn != -1 && !tabs[versionColumn].Equals("-"))
                                 {
                                     tmp.URL = tabs[versionColumn];
                                 }
