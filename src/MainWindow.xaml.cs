@@ -1351,16 +1351,16 @@ namespace Node_Manager
                         if (node.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Count() > 0)
                             node.LastModified = node.Files.Where(file => !file.Name.StartsWith("unins") && !IgnoredExtensions.Any(ext => file.Location.EndsWith(ext))).Select(file => new FileInfo(file.Location).LastWriteTime).Max();
 
-                        Node oldTMPWHATSOEVERTMP = Nodes.Where(n => n.Name.Equals(node.Name)).FirstOrDefault();
-                        if (oldTMPWHATSOEVERTMP == null)
+                        Node oldNode = Nodes.Where(n => n.Name.Equals(node.Name)).FirstOrDefault();
+                        if (oldNode == null)
                         {
                             Nodes.Add(node);
                         }
                         else
                         {
-                            oldTMPWHATSOEVERTMP.LastModified = node.LastModified;
-                            oldTMPWHATSOEVERTMP.Files = node.Files;
-                            oldTMPWHATSOEVERTMP.URL = node.URL;
+                            oldNode.LastModified = node.LastModified;
+                            oldNode.Files = node.Files;
+                            oldNode.URL = node.URL;
                         }
                     }
                 }
@@ -1472,13 +1472,13 @@ namespace Node_Manager
                                         // It is already there
                                         FileDescriptor correlation = corr.First();
 
-                                        bool vtnc = false;
+                                        bool different = false;
                                         if (File.Exists(correlation.Location) && Version.TryParse(FileVersionInfo.GetVersionInfo(correlation.Location).FileVersion, out Version oldVersion) && Version.TryParse(fileVersion, out Version newVersion))
                                         {
-                                            vtnc = oldVersion.CompareTo(newVersion) != 0;
+                                            different = oldVersion.CompareTo(newVersion) != 0;
                                         }
 
-                                        if (new FileInfo(correlation.Location).LastWriteTime != fileLastModified || vtnc)
+                                        if (new FileInfo(correlation.Location).LastWriteTime != fileLastModified || different)
                                         {
                                             if (!nodeToFile.ContainsKey(node)) nodeToFile.Add(node, new List<(FileDescriptor, bool, String)>());
                                             nodeToFile[node].Add((correlation, false, destinationPath));
