@@ -825,7 +825,7 @@ namespace Node_Manager
                 try
                 {
                     webResult = new WebClient().DownloadString("https://nodes.example/node-compatibility.txt").Split(new String[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                } catch(Exception e)
+                } catch(Exception)
                 {
                     Log.Warning("Webiste down, continuing without update check");
                     return;
@@ -1429,10 +1429,9 @@ namespace Node_Manager
                                 }
                                 else if (corr.Count() == 0)
                                 {
-                                    String loc = file;
                                     // It is not existent
-                                    String nstr = loc.Split(new String[] { Path.Combine(nodeLocation) + Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).Last();
-                                    FileDescriptor tmp = new FileDescriptor(Path.GetFileName(file), filesPath + nstr, "");
+                                    String relativePath = file.Split(new String[] { nodeLocation + Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).Last();
+                                    FileDescriptor tmp = new FileDescriptor(Path.GetFileName(file), filesPath + relativePath, "");
                                     if (!nodeToFile.ContainsKey(node)) nodeToFile.Add(node, new List<(FileDescriptor, bool, String)>());
                                     nodeToFile[node].Add((tmp, true, file));
                                 }
@@ -1456,7 +1455,6 @@ namespace Node_Manager
                             foreach (ZipArchiveEntry entry in archive.Entries)
                             {
                                 if (!Directory.Exists(Path.Combine("tmp", node.Name))) Directory.CreateDirectory(Path.Combine("tmp", node.Name));
-                                String extensionNew = Path.GetExtension(entry.FullName);
                                 String nameOfFile = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
                                 String destinationPath = Path.Combine("tmp", node.Name, nameOfFile.Split(Path.DirectorySeparatorChar).Last());
 
@@ -1539,7 +1537,6 @@ namespace Node_Manager
             {
                 foreach (KeyValuePair<Node, List<(FileDescriptor, bool, String)>> set in nodeToFile)
                 {
-                    Node node = set.Key;
                     foreach ((FileDescriptor, bool, String) files in set.Value)
                     {
                         if (!Directory.Exists(Path.GetDirectoryName(files.Item1.Location)))
