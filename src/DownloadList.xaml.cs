@@ -38,7 +38,7 @@ namespace Node_Manager
         {
             if (!(Available.SelectedItem is URLContained))
                 return;
-            URLContained data = ((URLContained)Available.SelectedItem);
+            URLContained data = (URLContained)Available.SelectedItem;
             string Name = data.Name;
             string loc = download(urls[Name]);
             result = new ConnInfo()

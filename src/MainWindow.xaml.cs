@@ -90,7 +90,7 @@ namespace Node_Manager
                 if (int.Parse(hex[i * 2].ToString(), System.Globalization.NumberStyles.HexNumber) < 12)
                 {
                     int j = int.Parse(hex[i * 2].ToString(), System.Globalization.NumberStyles.HexNumber) + 4;
-                    ret += ("" + ("" + j.ToString("X") + hex[i * 2 + 1]));
+                    ret += j.ToString("X") + hex[i * 2 + 1];
                 }
                 else
                 {
@@ -110,7 +110,7 @@ namespace Node_Manager
                 if(int.Parse(hex[i * 2].ToString(), System.Globalization.NumberStyles.HexNumber) >= 4)
                 {
                     int j = int.Parse(hex[i * 2].ToString(), System.Globalization.NumberStyles.HexNumber) - 4;
-                    ret += ("" + ("" + j.ToString("X") + hex[i * 2 + 1]));
+                    ret += j.ToString("X") + hex[i * 2 + 1];
                 }
                 else
                 {
@@ -203,7 +203,7 @@ namespace Node_Manager
                         File.SetAttributes(saveName + ".zip", FileAttributes.Normal);
                         File.Delete(saveName + ".zip");
                     }
-                    ZipFile.CreateFromDirectory(Path.Combine(saveName), saveName + ".zip");
+                    ZipFile.CreateFromDirectory(saveName, saveName + ".zip");
                     Directory.Delete(saveName, true);
 
                     using (FileStream stream = new FileStream(saveName + ".bin", FileMode.Create, FileAccess.Write))
@@ -1002,7 +1002,7 @@ namespace Node_Manager
                             fileDesc.Location = Path.Combine(filesPath, name);
                         }
                     }
-                    IEnumerable<FileDescriptor> items = Enumerable.Where<FileDescriptor>(allItems, item => !Nodes.SelectMany(node => node.Files).Any(file => file.Location.Equals(item.Location)));
+                    IEnumerable<FileDescriptor> items = allItems.Where(item => !Nodes.SelectMany(node => node.Files).Any(file => file.Location.Equals(item.Location)));
 
                     if (items.Count() > 0)
                     {
@@ -1602,7 +1602,7 @@ namespace Node_Manager
                         settingsStartParameters = line.Substring(line.IndexOf('=') + 1);
                         break;
                     case "BackgroundColor":
-                        settingsBackgroundColor = (Color) ColorConverter.ConvertFromString((String) line.Split('=')[1]);
+                        settingsBackgroundColor = (Color) ColorConverter.ConvertFromString(line.Split('=')[1]);
                         break;
                     case "CheckForUpdates":
                         settingsCheckForUpdates = Boolean.Parse(line.Split('=')[1]);
