@@ -530,9 +530,9 @@ namespace Node_Manager
                     }
                     catch (ReflectionTypeLoadException ex)
                     {
-                        foreach (Exception item2 in ex.LoaderExceptions)
+                        foreach (Exception loaderException in ex.LoaderExceptions)
                         {
-                            Log.Warning(item2.Message);
+                            Log.Warning(loaderException.Message);
                         }
                     }
                     catch (Exception e)
@@ -640,9 +640,9 @@ namespace Node_Manager
                         }
                         catch (ReflectionTypeLoadException ex)
                         {
-                            foreach (Exception item2 in ex.LoaderExceptions)
+                            foreach (Exception loaderException in ex.LoaderExceptions)
                             {
-                                Log.Warning(item2.Message);
+                                Log.Warning(loaderException.Message);
                             }
                         }
                         catch (Exception e)
@@ -1083,9 +1083,9 @@ namespace Node_Manager
                         }
                         catch (ReflectionTypeLoadException ex)
                         {
-                            foreach (Exception item2 in ex.LoaderExceptions)
+                            foreach (Exception loaderException in ex.LoaderExceptions)
                             {
-                                Log.Warning(item2.Message);
+                                Log.Warning(loaderException.Message);
                             }
                         }
                         catch (Exception exc)
@@ -1166,9 +1166,9 @@ namespace Node_Manager
                         }
                         catch (ReflectionTypeLoadException ex)
                         {
-                            foreach (Exception item2 in ex.LoaderExceptions)
+                            foreach (Exception loaderException in ex.LoaderExceptions)
                             {
-                                Log.Warning(item2.Message);
+                                Log.Warning(loaderException.Message);
                             }
                         }
                         catch (Exception e)

@@ -44,20 +44,20 @@ namespace Node_Manager
                     }
                 }
             }
-            catch (ReflectionTypeLoadException io)
+            catch (ReflectionTypeLoadException ex)
             {
-                foreach (Exception ex in io.LoaderExceptions)
+                foreach (Exception loaderException in ex.LoaderExceptions)
                 {
-                    Log.Warning(ex.Message);
+                    Log.Warning(loaderException.Message);
                 }
             }
-            catch(BadImageFormatException io)
+            catch(BadImageFormatException ex)
             {
-                Log.Warning(io.Message);
+                Log.Warning(ex.Message);
             }
-            catch (Exception io)
+            catch (Exception ex)
             {
-                Log.Error(io);
+                Log.Error(ex);
             }
             return null;
         }
