@@ -23,10 +23,10 @@ namespace Node_Manager
         [field: NonSerialized]
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        public FileDescriptor(String name, String fileName, String pdVersion = "")
+        public FileDescriptor(String name, String location, String pdVersion = "")
         {
             this.Name = name;
-            this.Location = fileName;
+            this.Location = location;
             this.PDVersion = pdVersion;
         }
 
